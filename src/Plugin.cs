@@ -21,7 +21,7 @@ namespace BetterBuildingMode
 {
     /// <summary>
     /// The identifier here matches PluginGuid, which Awake uses as the Harmony instance id, so
-    /// UnpatchSelf in OnDestroy removes exactly the patches applied by this plugin.
+    /// UnpatchAll(PluginGuid) in OnDestroy removes exactly the patches applied by this plugin.
     /// </summary>
     [BepInPlugin("BetterBuildingMode", "Better Building Mode", "1.1.0")]
     [BepInProcess("valheim.exe")]
@@ -2784,7 +2784,7 @@ namespace BetterBuildingMode
             freeCamActive = false;
             if (harmony != null)
             {
-                harmony.UnpatchSelf();
+                harmony.UnpatchAll(PluginGuid);
             }
 
             if (Instance == this)
