@@ -22,12 +22,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -35,10 +33,7 @@ namespace BepInEx
     {
         public BepInProcess(string ProcessName)
         {
-            this.ProcessName = ProcessName;
         }
-
-        public string ProcessName { get; }
     }
 
     /// <summary>Reads the plug-in's attribute to name its logger and its config file BepInEx/config/&lt;guid&gt;.cfg.</summary>
@@ -90,9 +85,11 @@ namespace BepInEx.Configuration
         private readonly Dictionary<string, string> fileValues = new Dictionary<string, string>();
         private readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
 
+        private readonly string configFilePath;
+
         public ConfigFile(string configPath)
         {
-            ConfigFilePath = configPath;
+            configFilePath = configPath;
             if (!File.Exists(configPath))
             {
                 return;
@@ -113,8 +110,6 @@ namespace BepInEx.Configuration
                 }
             }
         }
-
-        public string ConfigFilePath { get; }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
@@ -137,7 +132,7 @@ namespace BepInEx.Configuration
 
         internal void Save()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ConfigFilePath)));
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(configFilePath)));
             List<string> lines = new List<string>();
             foreach (IGrouping<string, ConfigEntryBase> section in entries.GroupBy(entry => entry.Section))
             {
@@ -151,7 +146,7 @@ namespace BepInEx.Configuration
                 }
             }
 
-            File.WriteAllLines(ConfigFilePath, lines);
+            File.WriteAllLines(configFilePath, lines);
         }
     }
 
@@ -234,23 +229,23 @@ namespace BepInEx.Configuration
 
     public sealed class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
+        private readonly T minValue;
+        private readonly T maxValue;
+
         public AcceptableValueRange(T minValue, T maxValue)
         {
-            MinValue = minValue;
-            MaxValue = maxValue;
+            this.minValue = minValue;
+            this.maxValue = maxValue;
         }
-
-        public T MinValue { get; }
-        public T MaxValue { get; }
 
         public override object Clamp(object value)
         {
-            if (MinValue.CompareTo(value) > 0)
+            if (minValue.CompareTo(value) > 0)
             {
-                return MinValue;
+                return minValue;
             }
 
-            return MaxValue.CompareTo(value) < 0 ? MaxValue : value;
+            return maxValue.CompareTo(value) < 0 ? maxValue : value;
         }
     }
 

@@ -270,21 +270,12 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
         public override int GetHashCode() => base.GetHashCode();
 
-        /// <summary>Destroys at once: a GameObject with its children, or one component.</summary>
+        /// <summary>Destroys a GameObject with its children at once.</summary>
         public static void Destroy(Object target)
         {
-            if (target == null)
-            {
-                return;
-            }
-
-            if (target is GameObject gameObject)
+            if (target is GameObject gameObject && gameObject != null)
             {
                 gameObject.DestroyTree();
-            }
-            else if (target is Component component)
-            {
-                component.gameObject.RemoveComponent(component);
             }
         }
 
@@ -330,7 +321,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value)
@@ -382,13 +372,6 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        internal void RemoveComponent(Component component)
-        {
-            component.destroyed = true;
-            components.Remove(component);
-            component.Call("OnDestroy");
-        }
-
         internal void DestroyTree()
         {
             foreach (Transform child in transform.children.ToArray())
@@ -399,9 +382,10 @@ namespace UnityEngine
             transform.SetParent(null, true);
             destroyed = true;
             All.Remove(this);
-            foreach (Component component in components.ToArray())
+            foreach (Component component in components)
             {
-                RemoveComponent(component);
+                component.destroyed = true;
+                component.Call("OnDestroy");
             }
         }
     }
@@ -411,11 +395,7 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
 
-        public override string name
-        {
-            get { return gameObject.name; }
-            set { gameObject.name = value; }
-        }
+        public override string name => gameObject.name;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
 
@@ -558,10 +538,8 @@ namespace UnityEngine
     {
         public Material(Shader shader)
         {
-            this.shader = shader;
         }
 
-        public Shader shader { get; }
         public Color color { get; set; }
     }
 
