@@ -198,7 +198,7 @@ namespace BepInEx.Configuration
             get { return value; }
             set
             {
-                this.value = Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
+                BoxedValue = value;
                 ConfigFile.Save();
             }
         }
