@@ -1,7 +1,7 @@
 /*
  * The example host: it does the game's and the loader's part for src/Plugin.cs and no more. It
  * builds a small world on the stand-ins in stubs/, adds the plug-in to a GameObject as the loader
- * does, and runs 0.02 s frames from typed commands (shared/HOST.md lists them).
+ * does, and runs 0.02 s frames from typed commands (README.md lists them).
  */
 using System;
 using System.Collections.Generic;
@@ -20,7 +20,7 @@ namespace Example
         private readonly ItemDrop.ItemData hammer = new ItemDrop.ItemData();
         private readonly GameObject loader;
 
-        /// <summary>Builds the world of shared/HOST.md and loads the plug-in.</summary>
+        /// <summary>Builds the world that README.md describes and loads the plug-in.</summary>
         public Host()
         {
             FrameLoop.Reset();
@@ -181,7 +181,7 @@ namespace Example
             Player.m_placementGhost = MakePiece(name, name + "(Clone)");
         }
 
-        /// <summary>A piece with its renderer box, "_snappoint" children and cost, as shared/HOST.md lists them.</summary>
+        /// <summary>A piece with its renderer box, "_snappoint" children and cost, as README.md lists them.</summary>
         private GameObject MakePiece(string kind, string objectName)
         {
             GameObject piece = new GameObject(objectName);

@@ -1,4 +1,4 @@
-// Plays the host for the plug-in: reads commands from standard input, one a line (shared/HOST.md).
+// Plays the host for the plug-in: reads commands from standard input, one a line (README.md lists them).
 using System;
 
 Example.Host host = new Example.Host();
