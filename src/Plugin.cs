@@ -333,7 +333,7 @@ namespace BetterBuildingMode
         private Vector3 freeCamPosition;
         /// <summary>
         /// Movement inputs captured by the SetControls prefix before it zeroes them;
-        /// UpdateFreeCamPosition reads capturedMoveDir and capturedRun.
+        /// UpdateFreeCamPosition reads the configured keys instead.
         /// </summary>
         private Vector3 capturedMoveDir;
         private bool capturedJump;
@@ -370,7 +370,7 @@ namespace BetterBuildingMode
                 new ConfigDescription("Free-camera rise/descend speed in metres per second.",
                     new AcceptableValueRange<float>(1f, AreaRepairRadius)));
             FastMoveMultiplier = Config.Bind("General", "FastMoveMultiplier", 3f,
-                new ConfigDescription("Movement-speed multiplier while holding Left Shift.",
+                new ConfigDescription("Movement-speed multiplier while holding the FastMove key.",
                     new AcceptableValueRange<float>(1f, 10f)));
             ForwardKey = Config.Bind("Controls", "1. Forward", new KeyboardShortcut(KeyCode.W), "Free-camera forward key.");
             BackwardKey = Config.Bind("Controls", "2. Backward", new KeyboardShortcut(KeyCode.S), "Free-camera backward key.");
@@ -517,11 +517,11 @@ namespace BetterBuildingMode
 
         private void ExitFreeCam()
         {
-            // Placement range is restored and the preview and HUD are destroyed; the captured
-            // inputs are zeroed so stale movement cannot push the camera if free cam starts again
-            // before the next SetControls call.
+            // Placement range is restored, the preview, its pending cells and the HUD are
+            // cleared, and the captured inputs are zeroed.
             RestorePlacementRange(Player.m_localPlayer);
             ClearAreaFillPreview();
+            ClearAreaFillPendingPositions();
             DestroyAreaFillHud();
             freeCamActive = false;
             capturedMoveDir = Vector3.zero;
@@ -548,10 +548,16 @@ namespace BetterBuildingMode
             // (1, 0, 0).
             Vector3 right = new Vector3(forward.z, 0f, -forward.x);
 
-            Vector3 movement = right * capturedMoveDir.x + forward * capturedMoveDir.z;
+            // Horizontal motion reads the configured Forward, Backward, Left and Right keys.
+            float strafe = 0f;
+            float advance = 0f;
+            if (IsShortcutHeld(RightKey.Value)) strafe += 1f;
+            if (IsShortcutHeld(LeftKey.Value)) strafe -= 1f;
+            if (IsShortcutHeld(ForwardKey.Value)) advance += 1f;
+            if (IsShortcutHeld(BackwardKey.Value)) advance -= 1f;
+            Vector3 movement = right * strafe + forward * advance;
             // Diagonal input such as (1, 0, 1) has length about 1.41, so normalizing keeps
-            // diagonal speed equal to straight speed; analog input shorter than 1 keeps its
-            // magnitude.
+            // diagonal speed equal to straight speed.
             if (movement.sqrMagnitude > 1f)
             {
                 movement.Normalize();
@@ -565,7 +571,7 @@ namespace BetterBuildingMode
 
             // Example: speed 10, multiplier 3 and a 0.02 s frame move the camera 0.6 m; unscaled
             // delta time keeps the speed independent of the game's time scale.
-            float speedMultiplier = capturedRun ? FastMoveMultiplier.Value : 1f;
+            float speedMultiplier = IsShortcutHeld(FastMoveKey.Value) ? FastMoveMultiplier.Value : 1f;
             Vector3 next = freeCamPosition;
             next += movement * (CameraMoveSpeed.Value * speedMultiplier * Time.unscaledDeltaTime);
             next += Vector3.up * (vertical * VerticalMoveSpeed.Value * speedMultiplier * Time.unscaledDeltaTime);
@@ -2352,7 +2358,7 @@ namespace BetterBuildingMode
         {
             /// <summary>
             /// Clears attack input while the HUD move key is held, and in free cam captures
-            /// movement for the camera, then zeroes movement, jump, crouch, run and auto-run so the
+            /// movement, then zeroes movement, jump, crouch, run and auto-run so the
             /// character stays put while the keys fly the camera.
             /// </summary>
             private static void Prefix(ref Vector3 movedir,
