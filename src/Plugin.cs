@@ -915,8 +915,7 @@ namespace BetterBuildingMode
 
                     if (localization != null && localizeMethod != null)
                     {
-                        object localized = localizeMethod.Invoke(localization, new object[] { sharedName });
-                        string result = localized as string;
+                        string result = localizeMethod.Invoke(localization, new object[] { sharedName }) as string;
                         if (!string.IsNullOrEmpty(result))
                         {
                             return result;
@@ -994,17 +993,16 @@ namespace BetterBuildingMode
                 }
 
                 areaFillHudRoot = new GameObject("BetterBuildingMode_AreaFillHud");
-                Component canvas = (Component)areaFillHudRoot.AddComponent(canvasType);
-                areaFillHudCanvas = canvas;
+                areaFillHudCanvas = areaFillHudRoot.AddComponent(canvasType);
                 // Overlay mode with a high sorting order draws above the game's own UI; the scaler
                 // treats 1920×1080 as reference, weighting width and height equally, so the HUD
                 // keeps its relative size across resolutions.
-                SetEnumProperty(canvas, "renderMode", "ScreenSpaceOverlay");
-                SetProperty(canvas, "sortingOrder", 1000);
+                SetEnumProperty(areaFillHudCanvas, "renderMode", "ScreenSpaceOverlay");
+                SetProperty(areaFillHudCanvas, "sortingOrder", 1000);
 
                 if (scalerType != null)
                 {
-                    Component scaler = (Component)areaFillHudRoot.AddComponent(scalerType);
+                    Component scaler = areaFillHudRoot.AddComponent(scalerType);
                     SetEnumProperty(scaler, "uiScaleMode", "ScaleWithScreenSize");
                     SetProperty(scaler, "referenceResolution", new Vector2(1920f, 1080f));
                     SetProperty(scaler, "matchWidthOrHeight", 0.5f);
@@ -1012,17 +1010,16 @@ namespace BetterBuildingMode
 
                 GameObject textObject = new GameObject("AreaFillStatus", new Type[] { rectType });
                 textObject.transform.SetParent(areaFillHudRoot.transform, false);
-                areaFillHudText = (Component)textObject.AddComponent(textType);
-                Component rect = (Component)textObject.GetComponent(rectType);
-                areaFillHudRect = rect;
+                areaFillHudText = textObject.AddComponent(textType);
+                areaFillHudRect = textObject.GetComponent(rectType);
                 // Anchor and pivot sit at the screen centre, so PositionX and PositionY are
                 // canvas-unit offsets from the centre; the default (0, 105) places the HUD above
                 // it.
-                SetProperty(rect, "anchorMin", new Vector2(0.5f, 0.5f));
-                SetProperty(rect, "anchorMax", new Vector2(0.5f, 0.5f));
-                SetProperty(rect, "pivot", new Vector2(0.5f, 0.5f));
-                SetProperty(rect, "anchoredPosition", new Vector2(AreaFillHudPositionX.Value, AreaFillHudPositionY.Value));
-                SetProperty(rect, "sizeDelta", new Vector2(760f, 70f));
+                SetProperty(areaFillHudRect, "anchorMin", new Vector2(0.5f, 0.5f));
+                SetProperty(areaFillHudRect, "anchorMax", new Vector2(0.5f, 0.5f));
+                SetProperty(areaFillHudRect, "pivot", new Vector2(0.5f, 0.5f));
+                SetProperty(areaFillHudRect, "anchoredPosition", new Vector2(AreaFillHudPositionX.Value, AreaFillHudPositionY.Value));
+                SetProperty(areaFillHudRect, "sizeDelta", new Vector2(760f, 70f));
 
                 SetProperty(areaFillHudText, "fontSize", 18);
                 SetProperty(areaFillHudText, "color", Color.white);
