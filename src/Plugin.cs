@@ -20,10 +20,10 @@ using UnityEngine;
 namespace BetterBuildingMode
 {
     /// <summary>
-    /// The identifier here matches PluginGuid, which Awake uses as the Harmony instance id, so
+    /// The identifier here is PluginGuid, which Awake also uses as the Harmony instance id, so
     /// UnpatchAll(PluginGuid) in OnDestroy removes exactly the patches applied by this plugin.
     /// </summary>
-    [BepInPlugin("BetterBuildingMode", "Better Building Mode", "1.1.0")]
+    [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     [BepInProcess("valheim.exe")]
     public sealed class Plugin : BaseUnityPlugin
     {
@@ -365,10 +365,10 @@ namespace BetterBuildingMode
             Instance = this;
             CameraMoveSpeed = Config.Bind("General", "CameraMoveSpeed", 10f,
                 new ConfigDescription("Normal free-camera movement speed in metres per second.",
-                    new AcceptableValueRange<float>(1f, AreaRepairRadius)));
+                    new AcceptableValueRange<float>(1f, 50f)));
             VerticalMoveSpeed = Config.Bind("General", "VerticalMoveSpeed", 10f,
                 new ConfigDescription("Free-camera rise/descend speed in metres per second.",
-                    new AcceptableValueRange<float>(1f, AreaRepairRadius)));
+                    new AcceptableValueRange<float>(1f, 50f)));
             FastMoveMultiplier = Config.Bind("General", "FastMoveMultiplier", 3f,
                 new ConfigDescription("Movement-speed multiplier while holding the FastMove key.",
                     new AcceptableValueRange<float>(1f, 10f)));
@@ -400,7 +400,7 @@ namespace BetterBuildingMode
             // PatchAll applies every nested class marked HarmonyPatch in this assembly:
             // SetControls, PlacePiece, Player.Repair, WearNTear.Repair and GameCamera.LateUpdate.
             harmony.PatchAll();
-            Logger.LogInfo("Better Building Mode 1.1.0 loaded.");
+            Logger.LogInfo(PluginName + " " + PluginVersion + " loaded.");
         }
 
         private void Update()
